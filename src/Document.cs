@@ -120,9 +120,7 @@ namespace GPSEQ
         public void insStep(uint n) // insert new before step
         {
             uint wasn=n;
-            // With n of 0 the new step goes first and no later step is renumbered, so numbers
-            // after it stay one short until resequence runs.
-            if(!(n==0))
+            // The steps from the insertion point on move down one.
             for(;n<=steps.Count-1;n++)
             {
                 Script t=(Script)steps[((int)n)];

@@ -1,0 +1,547 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.IO.Ports;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Windows.Forms;
+
+namespace GPSEQ
+{
+    /// <summary>
+    /// The main window: the list of steps, the sequence properties,
+    /// the files and the board.
+    /// </summary>
+    public class MainForm : Form
+    {
+        /// <summary>
+        /// The main window, for the other classes and threads
+        /// </summary>
+        public static MainForm form;
+        /// <summary>
+        /// -1 idle, 0 running
+        /// </summary>
+        public static int runstate = -1;
+        /// <summary>
+        /// -1 no debugger, 0 paused, 1 one step, 2 run
+        /// </summary>
+        public static int debugmode = -1;
+        /// <summary>
+        /// The port of the tcp/ip service
+        /// </summary>
+        public const int tcpport = 6850;
+        /// <summary>
+        /// File of the open sequence, null until it is saved
+        /// </summary>
+        private string fname;
+
+        private IContainer components = null;
+        private MenuStrip menuStrip1;
+        private ToolStripMenuItem filemenu;
+        private ToolStripMenuItem newmenu;
+        private ToolStripMenuItem openmenu;
+        private ToolStripMenuItem savemenu;
+        private ToolStripMenuItem saveasmenu;
+        private ToolStripMenuItem exitmenu;
+        public ListBox steplist;
+        private Button edbtn;
+        private Button insbtn;
+        private Button delbtn;
+        private Button dupbtn;
+        private Button reseqbtn;
+        private Label portlbl;
+        public ComboBox portbox;
+        private Label noteslbl;
+        public TextBox notestxt;
+        private Label statelbl;
+        public TextBox statetxt;
+        private StatusStrip statusStrip1;
+        public ToolStripStatusLabel errmsg;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Windows Form Designer generated code
+
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.menuStrip1 = new MenuStrip();
+            this.filemenu = new ToolStripMenuItem();
+            this.newmenu = new ToolStripMenuItem();
+            this.openmenu = new ToolStripMenuItem();
+            this.savemenu = new ToolStripMenuItem();
+            this.saveasmenu = new ToolStripMenuItem();
+            this.exitmenu = new ToolStripMenuItem();
+            this.steplist = new ListBox();
+            this.edbtn = new Button();
+            this.insbtn = new Button();
+            this.delbtn = new Button();
+            this.dupbtn = new Button();
+            this.reseqbtn = new Button();
+            this.portlbl = new Label();
+            this.portbox = new ComboBox();
+            this.noteslbl = new Label();
+            this.notestxt = new TextBox();
+            this.statelbl = new Label();
+            this.statetxt = new TextBox();
+            this.statusStrip1 = new StatusStrip();
+            this.errmsg = new ToolStripStatusLabel();
+            this.menuStrip1.SuspendLayout();
+            this.statusStrip1.SuspendLayout();
+            this.SuspendLayout();
+            // 
+            // menuStrip1
+            // 
+            this.menuStrip1.Items.AddRange(new ToolStripItem[] {
+            this.filemenu});
+            this.menuStrip1.Location = new Point(0, 0);
+            this.menuStrip1.Name = "menuStrip1";
+            this.menuStrip1.Size = new Size(566, 24);
+            this.menuStrip1.TabIndex = 0;
+            // 
+            // filemenu
+            // 
+            this.filemenu.DropDownItems.AddRange(new ToolStripItem[] {
+            this.newmenu,
+            this.openmenu,
+            this.savemenu,
+            this.saveasmenu,
+            this.exitmenu});
+            this.filemenu.Name = "filemenu";
+            this.filemenu.Text = "&File";
+            // 
+            // newmenu
+            // 
+            this.newmenu.Name = "newmenu";
+            this.newmenu.ShortcutKeys = ((Keys)((Keys.Control | Keys.N)));
+            this.newmenu.Text = "&New";
+            this.newmenu.Click += new System.EventHandler(this.newmenu_Click);
+            // 
+            // openmenu
+            // 
+            this.openmenu.Name = "openmenu";
+            this.openmenu.ShortcutKeys = ((Keys)((Keys.Control | Keys.O)));
+            this.openmenu.Text = "&Open...";
+            this.openmenu.Click += new System.EventHandler(this.openmenu_Click);
+            // 
+            // savemenu
+            // 
+            this.savemenu.Name = "savemenu";
+            this.savemenu.ShortcutKeys = ((Keys)((Keys.Control | Keys.S)));
+            this.savemenu.Text = "&Save";
+            this.savemenu.Click += new System.EventHandler(this.savemenu_Click);
+            // 
+            // saveasmenu
+            // 
+            this.saveasmenu.Name = "saveasmenu";
+            this.saveasmenu.Text = "Save &As...";
+            this.saveasmenu.Click += new System.EventHandler(this.saveasmenu_Click);
+            // 
+            // exitmenu
+            // 
+            this.exitmenu.Name = "exitmenu";
+            this.exitmenu.Text = "E&xit";
+            this.exitmenu.Click += new System.EventHandler(this.exitmenu_Click);
+            // 
+            // steplist
+            // 
+            this.steplist.HorizontalScrollbar = true;
+            this.steplist.Location = new Point(12, 32);
+            this.steplist.Name = "steplist";
+            this.steplist.Size = new Size(440, 342);
+            this.steplist.TabIndex = 1;
+            this.steplist.DoubleClick += new System.EventHandler(this.edbtn_Click);
+            // 
+            // edbtn
+            // 
+            this.edbtn.Location = new Point(464, 32);
+            this.edbtn.Name = "edbtn";
+            this.edbtn.Size = new Size(90, 23);
+            this.edbtn.TabIndex = 2;
+            this.edbtn.Text = "&Edit...";
+            this.edbtn.Click += new System.EventHandler(this.edbtn_Click);
+            // 
+            // insbtn
+            // 
+            this.insbtn.Location = new Point(464, 62);
+            this.insbtn.Name = "insbtn";
+            this.insbtn.Size = new Size(90, 23);
+            this.insbtn.TabIndex = 3;
+            this.insbtn.Text = "&Insert";
+            this.insbtn.Click += new System.EventHandler(this.insbtn_Click);
+            // 
+            // delbtn
+            // 
+            this.delbtn.Location = new Point(464, 92);
+            this.delbtn.Name = "delbtn";
+            this.delbtn.Size = new Size(90, 23);
+            this.delbtn.TabIndex = 4;
+            this.delbtn.Text = "&Delete";
+            this.delbtn.Click += new System.EventHandler(this.delbtn_Click);
+            // 
+            // dupbtn
+            // 
+            this.dupbtn.Location = new Point(464, 122);
+            this.dupbtn.Name = "dupbtn";
+            this.dupbtn.Size = new Size(90, 23);
+            this.dupbtn.TabIndex = 5;
+            this.dupbtn.Text = "D&uplicate";
+            this.dupbtn.Click += new System.EventHandler(this.dupbtn_Click);
+            // 
+            // reseqbtn
+            // 
+            this.reseqbtn.Location = new Point(464, 152);
+            this.reseqbtn.Name = "reseqbtn";
+            this.reseqbtn.Size = new Size(90, 23);
+            this.reseqbtn.TabIndex = 6;
+            this.reseqbtn.Text = "&Resequence";
+            this.reseqbtn.Click += new System.EventHandler(this.reseqbtn_Click);
+            // 
+            // portlbl
+            // 
+            this.portlbl.AutoSize = true;
+            this.portlbl.Location = new Point(12, 385);
+            this.portlbl.Name = "portlbl";
+            this.portlbl.Text = "&Port:";
+            // 
+            // portbox
+            // 
+            this.portbox.Location = new Point(60, 382);
+            this.portbox.Name = "portbox";
+            this.portbox.Size = new Size(160, 21);
+            this.portbox.TabIndex = 7;
+            this.portbox.TextChanged += new System.EventHandler(this.portbox_TextChanged);
+            // 
+            // noteslbl
+            // 
+            this.noteslbl.AutoSize = true;
+            this.noteslbl.Location = new Point(12, 412);
+            this.noteslbl.Name = "noteslbl";
+            this.noteslbl.Text = "N&otes:";
+            // 
+            // notestxt
+            // 
+            this.notestxt.AcceptsReturn = true;
+            this.notestxt.Location = new Point(12, 428);
+            this.notestxt.Multiline = true;
+            this.notestxt.Name = "notestxt";
+            this.notestxt.ScrollBars = ScrollBars.Vertical;
+            this.notestxt.Size = new Size(262, 86);
+            this.notestxt.TabIndex = 8;
+            this.notestxt.TextChanged += new System.EventHandler(this.notestxt_TextChanged);
+            // 
+            // statelbl
+            // 
+            this.statelbl.AutoSize = true;
+            this.statelbl.Location = new Point(286, 412);
+            this.statelbl.Name = "statelbl";
+            this.statelbl.Text = "S&tate names, one per line (up to 14):";
+            // 
+            // statetxt
+            // 
+            this.statetxt.AcceptsReturn = true;
+            this.statetxt.Location = new Point(286, 428);
+            this.statetxt.Multiline = true;
+            this.statetxt.Name = "statetxt";
+            this.statetxt.ScrollBars = ScrollBars.Vertical;
+            this.statetxt.Size = new Size(268, 86);
+            this.statetxt.TabIndex = 9;
+            this.statetxt.TextChanged += new System.EventHandler(this.statetxt_TextChanged);
+            // 
+            // statusStrip1
+            // 
+            this.statusStrip1.Items.AddRange(new ToolStripItem[] {
+            this.errmsg});
+            this.statusStrip1.Location = new Point(0, 524);
+            this.statusStrip1.Name = "statusStrip1";
+            this.statusStrip1.Size = new Size(566, 22);
+            this.statusStrip1.TabIndex = 10;
+            // 
+            // errmsg
+            // 
+            this.errmsg.Name = "errmsg";
+            this.errmsg.Text = "Ready";
+            // 
+            // MainForm
+            // 
+            this.AutoScaleDimensions = new SizeF(6F, 13F);
+            this.AutoScaleMode = AutoScaleMode.Font;
+            this.ClientSize = new Size(566, 546);
+            this.Controls.Add(this.menuStrip1);
+            this.Controls.Add(this.steplist);
+            this.Controls.Add(this.edbtn);
+            this.Controls.Add(this.insbtn);
+            this.Controls.Add(this.delbtn);
+            this.Controls.Add(this.dupbtn);
+            this.Controls.Add(this.reseqbtn);
+            this.Controls.Add(this.portlbl);
+            this.Controls.Add(this.portbox);
+            this.Controls.Add(this.noteslbl);
+            this.Controls.Add(this.notestxt);
+            this.Controls.Add(this.statelbl);
+            this.Controls.Add(this.statetxt);
+            this.Controls.Add(this.statusStrip1);
+            this.MainMenuStrip = this.menuStrip1;
+            this.Name = "MainForm";
+            this.Text = "Sequencer";
+            this.menuStrip1.ResumeLayout(false);
+            this.menuStrip1.PerformLayout();
+            this.statusStrip1.ResumeLayout(false);
+            this.statusStrip1.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
+
+        }
+
+        #endregion
+
+        public MainForm()
+        {
+            InitializeComponent();
+            form = this;
+            portbox.Items.AddRange(SerialPort.GetPortNames());
+            Document.thedoc = new Document();
+            showdoc();
+        }
+
+        /// <summary>
+        /// Put a message in the status line; any thread may call it.
+        /// </summary>
+        public void seterrmsg(string msg)
+        {
+            if (InvokeRequired)
+                BeginInvoke(new Action<string>(seterrmsg), msg);
+            else
+                errmsg.Text = msg;
+        }
+
+        /// <summary>
+        /// Run the sequence.
+        /// </summary>
+        public void run()
+        {
+        }
+
+        /// <summary>
+        /// Stop the running sequence.
+        /// </summary>
+        public void stop()
+        {
+            runstate = -1;
+        }
+
+        /// <summary>
+        /// Fill the window from the document, which is then unchanged.
+        /// </summary>
+        private void showdoc()
+        {
+            portbox.Text = Document.thedoc.comport;
+            notestxt.Text = Document.thedoc.notes;
+            statetxt.Text = string.Join("\r\n", Document.thedoc.statenames).TrimEnd();
+            showsteps(0);
+            Document.thedoc.dirty = false;
+            this.Text = "Sequencer - " + (fname == null ? "untitled" : Path.GetFileName(fname));
+        }
+
+        /// <summary>
+        /// List the steps again and select the step at index sel.
+        /// </summary>
+        private void showsteps(int sel)
+        {
+            steplist.Items.Clear();
+            for (uint n = 1; n <= Document.thedoc.Count(); n++)
+                steplist.Items.Add(Document.thedoc.getStep(n).ToString());
+            if (steplist.Items.Count > 0)
+                steplist.SelectedIndex = Math.Min(Math.Max(sel, 0), steplist.Items.Count - 1);
+        }
+
+        /// <summary>
+        /// Edit the selected step (also the debugger's edit of the current step).
+        /// </summary>
+        public void edbtn_Click(object sender, EventArgs e)
+        {
+            int i = steplist.SelectedIndex;
+            if (i < 0)
+                return;
+            if (new stepedit((uint) i + 1).ShowDialog(this) == DialogResult.OK)
+                showsteps(i);
+        }
+
+        private void insbtn_Click(object sender, EventArgs e)
+        {
+            int i = Math.Max(steplist.SelectedIndex, 0);
+            Document.thedoc.insStep((uint) i);
+            showsteps(i);
+        }
+
+        private void delbtn_Click(object sender, EventArgs e)
+        {
+            int i = steplist.SelectedIndex;
+            if (i < 0)
+                return;
+            Document.thedoc.delStep((uint) i + 1);
+            showsteps(i);
+        }
+
+        private void dupbtn_Click(object sender, EventArgs e)
+        {
+            int i = steplist.SelectedIndex;
+            if (i < 0)
+                return;
+            Document.thedoc.dupStep((uint) i + 1);
+            Document.thedoc.dirty = true;
+            showsteps(i + 1);
+        }
+
+        private void reseqbtn_Click(object sender, EventArgs e)
+        {
+            Document.thedoc.resequence();
+            Document.thedoc.dirty = true;
+            showsteps(steplist.SelectedIndex);
+        }
+
+        private void portbox_TextChanged(object sender, EventArgs e)
+        {
+            Document.thedoc.comport = portbox.Text;
+            Document.thedoc.dirty = true;
+        }
+
+        private void notestxt_TextChanged(object sender, EventArgs e)
+        {
+            Document.thedoc.notes = notestxt.Text;
+            Document.thedoc.dirty = true;
+        }
+
+        /// <summary>
+        /// One state name per line; the step editor shows the states once any is named.
+        /// </summary>
+        private void statetxt_TextChanged(object sender, EventArgs e)
+        {
+            string[] lines = statetxt.Lines;
+            bool somename = false;
+            for (int i = 0; i < 14; i++)
+            {
+                Document.thedoc.statenames[i] = i < lines.Length ? lines[i].Trim() : "";
+                if (Document.thedoc.statenames[i] != "")
+                    somename = true;
+            }
+            stepedit.setshowstep(somename);
+            Document.thedoc.dirty = true;
+        }
+
+        /// <summary>
+        /// Ask to save a changed sequence; false if the user cancels.
+        /// </summary>
+        private bool asksave()
+        {
+            if (!Document.thedoc.dirty)
+                return true;
+            switch (MessageBox.Show("Save the changed sequence?", "Sequencer", MessageBoxButtons.YesNoCancel))
+            {
+                case DialogResult.Yes:
+                    return save(fname);
+                case DialogResult.No:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Save to name, or to a file the user picks when name is null.
+        /// </summary>
+        private bool save(string name)
+        {
+            if (name == null)
+            {
+                SaveFileDialog dlg = new SaveFileDialog();
+                dlg.Filter = "Sequences (*.seq)|*.seq|All files (*.*)|*.*";
+                if (dlg.ShowDialog(this) != DialogResult.OK)
+                    return false;
+                name = dlg.FileName;
+            }
+            savedoc(name);
+            return true;
+        }
+
+        /// <summary>
+        /// Write the document to a file.
+        /// </summary>
+        public void savedoc(string name)
+        {
+            using (Stream st = File.Create(name))
+                new BinaryFormatter().Serialize(st, Document.thedoc);
+            fname = name;
+            Document.thedoc.dirty = false;
+            this.Text = "Sequencer - " + Path.GetFileName(fname);
+        }
+
+        /// <summary>
+        /// Read a document from a file.  A file of a newer version is
+        /// refused by Document, and the open sequence stays.
+        /// </summary>
+        public void opendoc(string name)
+        {
+            Document old = Document.thedoc;
+            Document d;
+            using (Stream st = File.OpenRead(name))
+                d = (Document) new BinaryFormatter().Deserialize(st);
+            if (d.steps == null)
+            {
+                Document.thedoc = old;
+                return;
+            }
+            Document.thedoc = d;
+            fname = name;
+            showdoc();
+        }
+
+        private void newmenu_Click(object sender, EventArgs e)
+        {
+            if (!asksave())
+                return;
+            Document.thedoc = new Document();
+            fname = null;
+            showdoc();
+        }
+
+        private void openmenu_Click(object sender, EventArgs e)
+        {
+            if (!asksave())
+                return;
+            OpenFileDialog dlg = new OpenFileDialog();
+            dlg.Filter = "Sequences (*.seq)|*.seq|All files (*.*)|*.*";
+            if (dlg.ShowDialog(this) == DialogResult.OK)
+                opendoc(dlg.FileName);
+        }
+
+        private void savemenu_Click(object sender, EventArgs e)
+        {
+            save(fname);
+        }
+
+        private void saveasmenu_Click(object sender, EventArgs e)
+        {
+            save(null);
+        }
+
+        private void exitmenu_Click(object sender, EventArgs e)
+        {
+            if (asksave())
+                Close();
+        }
+    }
+}
