@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Ports;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace GPSEQ
@@ -34,6 +35,18 @@ namespace GPSEQ
         /// File of the open sequence, null until it is saved
         /// </summary>
         private string fname;
+        /// <summary>
+        /// The board's port, open once connected
+        /// </summary>
+        private SerialPort port;
+        /// <summary>
+        /// The board's interface
+        /// </summary>
+        private DevIF board = new GP3IF();
+        /// <summary>
+        /// The debugger, while debugmode is not -1
+        /// </summary>
+        private DebugPanel dbg;
 
         private IContainer components = null;
         private MenuStrip menuStrip1;
@@ -43,6 +56,12 @@ namespace GPSEQ
         private ToolStripMenuItem savemenu;
         private ToolStripMenuItem saveasmenu;
         private ToolStripMenuItem exitmenu;
+        private ToolStripMenuItem boardmenu;
+        private ToolStripMenuItem connectmenu;
+        private ToolStripMenuItem resetmenu;
+        private ToolStripMenuItem runmenu;
+        private ToolStripMenuItem stopmenu;
+        private ToolStripMenuItem debugmenu;
         public ListBox steplist;
         private Button edbtn;
         private Button insbtn;
@@ -85,6 +104,12 @@ namespace GPSEQ
             this.savemenu = new ToolStripMenuItem();
             this.saveasmenu = new ToolStripMenuItem();
             this.exitmenu = new ToolStripMenuItem();
+            this.boardmenu = new ToolStripMenuItem();
+            this.connectmenu = new ToolStripMenuItem();
+            this.resetmenu = new ToolStripMenuItem();
+            this.runmenu = new ToolStripMenuItem();
+            this.stopmenu = new ToolStripMenuItem();
+            this.debugmenu = new ToolStripMenuItem();
             this.steplist = new ListBox();
             this.edbtn = new Button();
             this.insbtn = new Button();
@@ -106,7 +131,8 @@ namespace GPSEQ
             // menuStrip1
             // 
             this.menuStrip1.Items.AddRange(new ToolStripItem[] {
-            this.filemenu});
+            this.filemenu,
+            this.boardmenu});
             this.menuStrip1.Location = new Point(0, 0);
             this.menuStrip1.Name = "menuStrip1";
             this.menuStrip1.Size = new Size(566, 24);
@@ -155,6 +181,49 @@ namespace GPSEQ
             this.exitmenu.Name = "exitmenu";
             this.exitmenu.Text = "E&xit";
             this.exitmenu.Click += new System.EventHandler(this.exitmenu_Click);
+            // 
+            // boardmenu
+            // 
+            this.boardmenu.DropDownItems.AddRange(new ToolStripItem[] {
+            this.connectmenu,
+            this.resetmenu,
+            this.runmenu,
+            this.stopmenu,
+            this.debugmenu});
+            this.boardmenu.Name = "boardmenu";
+            this.boardmenu.Text = "&Board";
+            // 
+            // connectmenu
+            // 
+            this.connectmenu.Name = "connectmenu";
+            this.connectmenu.Text = "&Connect";
+            this.connectmenu.Click += new System.EventHandler(this.connectmenu_Click);
+            // 
+            // resetmenu
+            // 
+            this.resetmenu.Name = "resetmenu";
+            this.resetmenu.Text = "R&eset board";
+            this.resetmenu.Click += new System.EventHandler(this.resetmenu_Click);
+            // 
+            // runmenu
+            // 
+            this.runmenu.Name = "runmenu";
+            this.runmenu.ShortcutKeys = Keys.F5;
+            this.runmenu.Text = "&Run";
+            this.runmenu.Click += new System.EventHandler(this.runmenu_Click);
+            // 
+            // stopmenu
+            // 
+            this.stopmenu.Name = "stopmenu";
+            this.stopmenu.ShortcutKeys = ((Keys)((Keys.Shift | Keys.F5)));
+            this.stopmenu.Text = "&Stop";
+            this.stopmenu.Click += new System.EventHandler(this.stopmenu_Click);
+            // 
+            // debugmenu
+            // 
+            this.debugmenu.Name = "debugmenu";
+            this.debugmenu.Text = "&Debugger";
+            this.debugmenu.Click += new System.EventHandler(this.debugmenu_Click);
             // 
             // steplist
             // 
@@ -329,10 +398,104 @@ namespace GPSEQ
         }
 
         /// <summary>
-        /// Run the sequence.
+        /// Open the sequence's port and ask the board for its version.
+        /// </summary>
+        public bool connect()
+        {
+            if (port != null)
+                port.Close();
+            try
+            {
+                port = new SerialPort(Document.thedoc.comport);
+                // a board that does not answer makes GP3IF.readByte fail
+                port.ReadTimeout = 2000;
+                port.Open();
+            }
+            catch (Exception ex)
+            {
+                seterrmsg("Can't open port " + Document.thedoc.comport + ": " + ex.Message);
+                return false;
+            }
+            // IsReady says itself when there is no board
+            if (!board.IsReady(port))
+                return false;
+            seterrmsg("Connected, version " + GP3IF.gp3version.ToString());
+            return true;
+        }
+
+        /// <summary>
+        /// Connect, unless the port is open already.
+        /// </summary>
+        private bool ready()
+        {
+            return (port != null && port.IsOpen) || connect();
+        }
+
+        /// <summary>
+        /// Run the sequence on a thread of its own.
         /// </summary>
         public void run()
         {
+            if (runstate == 0 || !Document.thedoc.index() || !ready())
+                return;
+            runstate = 0;
+            Document.thedoc.currentstate = 0;
+            seterrmsg("Running");
+            new Thread(new ThreadStart(runsteps)).Start();
+        }
+
+        /// <summary>
+        /// The run: each step's Execute says where to go next.
+        /// </summary>
+        private void runsteps()
+        {
+            uint pc = 1;
+            uint bookmark = 0;
+            string r;
+            string msg = "Run ended";
+
+            Thread.CurrentThread.IsBackground = true;
+            while (runstate == 0 && pc >= 1 && pc <= Document.thedoc.Count())
+            {
+                Invoke((MethodInvoker) delegate
+                {
+                    steplist.SelectedIndex = (int) pc - 1;
+                    if (debugmode >= 0)
+                    {
+                        dbg.dbginfo.Text = "Step " + pc.ToString();
+                        if (dbg.dbgBreak.Checked && pc == dbg.dbgBreakPC.Value)
+                            dbg.dbgPause_Click(null, null);
+                    }
+                });
+                // the debugger holds the steps while paused
+                while (debugmode == 0 && runstate == 0)
+                    Thread.Sleep(50);
+                r = Document.thedoc.getStep(pc).Execute(port);
+                // a single step is done
+                if (debugmode == 1)
+                    debugmode = 0;
+
+                if (r == "")
+                    pc++;
+                else if (r == "@@")
+                    pc = bookmark;
+                else
+                {
+                    if (r.StartsWith("@="))
+                    {
+                        bookmark = pc + 1;
+                        r = r.Substring(2);
+                    }
+                    if (!Document.thedoc.sym.ContainsKey(r))
+                    {
+                        msg = "No step tagged " + r;
+                        break;
+                    }
+                    pc = (uint) (int) Document.thedoc.sym[r];
+                }
+            }
+            runstate = -1;
+            seterrmsg(msg);
         }
 
         /// <summary>
@@ -542,6 +705,38 @@ namespace GPSEQ
         {
             if (asksave())
                 Close();
+        }
+
+        private void connectmenu_Click(object sender, EventArgs e)
+        {
+            connect();
+        }
+
+        private void resetmenu_Click(object sender, EventArgs e)
+        {
+            if (ready() && board.DeviceReset(port))
+                seterrmsg("Board reset");
+        }
+
+        private void runmenu_Click(object sender, EventArgs e)
+        {
+            run();
+        }
+
+        private void stopmenu_Click(object sender, EventArgs e)
+        {
+            stop();
+        }
+
+        /// <summary>
+        /// Open the debugger, which holds the steps until told to go on.
+        /// </summary>
+        private void debugmenu_Click(object sender, EventArgs e)
+        {
+            if (debugmode >= 0)
+                return;
+            dbg = new DebugPanel();
+            dbg.Show(this);
         }
     }
 }

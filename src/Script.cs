@@ -835,7 +835,7 @@ namespace GPSEQ
 					{
 						go = (server.readtrigger(trig_extval) != 0);
 					}
-				} while (!go && trig_wait);
+				} while (!go && (MainForm.runstate == 0) && trig_wait);
 			}
 
 			// abort run or not...

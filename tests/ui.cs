@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -80,6 +83,56 @@ namespace GPSEQ.Tests
         public static void menu(Form f, string top, string item)
         {
             ((ToolStripMenuItem) f.MainMenuStrip.Items[top]).DropDownItems[item].PerformClick();
+        }
+    }
+
+    /// <summary>
+    /// The stand-in board (stubs/board.py) on a pseudo-terminal, and the lines it prints.
+    /// </summary>
+    class testboard : IDisposable
+    {
+        public static string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+        public string path = Path.Combine(Path.GetTempPath(), "gpseq-board-" + Guid.NewGuid().ToString("N"));
+        public List<string> lines = new List<string>();
+        Process p = new Process();
+
+        public testboard(string flags = "")
+        {
+            p.StartInfo = new ProcessStartInfo("python3", stubs + "/board.py " + flags + " " + path);
+            p.StartInfo.UseShellExecute = false;
+            p.StartInfo.RedirectStandardInput = true;
+            p.StartInfo.RedirectStandardOutput = true;
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            p.Start();
+            p.BeginOutputReadLine();
+            Assert.True(ui.pump(() => has("board on")));
+        }
+
+        /// <summary>
+        /// The lines printed after the first, less those that start with a skip
+        /// </summary>
+        public string[] said(params string[] skip)
+        {
+            lock (lines)
+                return lines.Skip(1).Where(l => !skip.Any(x => l.StartsWith(x))).ToArray();
+        }
+
+        public bool has(string start)
+        {
+            lock (lines)
+                return lines.Any(l => l.StartsWith(start));
+        }
+
+        public void type(string line)
+        {
+            p.StandardInput.WriteLine(line);
+            p.StandardInput.Flush();
+        }
+
+        public void Dispose()
+        {
+            p.Kill();
+            File.Delete(path);
         }
     }
 }

@@ -1,0 +1,174 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace GPSEQ.Tests
+{
+    /// <summary>
+    /// Connect, run, stop and debug a sequence on the stand-in board.
+    /// </summary>
+    public class BoardTests : IDisposable
+    {
+        MainForm f = new MainForm();
+        testboard b = new testboard();
+
+        public BoardTests()
+        {
+            f.Show();
+            f.portbox.Text = b.path;
+        }
+
+        public void Dispose()
+        {
+            foreach (Form d in Application.OpenForms.OfType<DebugPanel>().ToArray())
+                d.Close();
+            f.stop();
+            ui.pump(() => f.errmsg.Text != "Running", 3000);
+            f.Dispose();
+            b.Dispose();
+        }
+
+        /// <summary>
+        /// A sequence of enabled steps with these tags, listed
+        /// </summary>
+        Script[] steps(params string[] tags)
+        {
+            Document.thedoc.steps.Clear();
+            foreach (string t in tags)
+            {
+                Script s = new Script();
+                s.enabled = true;
+                s.tag = t;
+                s.stepnum = (uint) Document.thedoc.steps.Count + 1;
+                Document.thedoc.steps.Add(s);
+            }
+            ui.click(f, "reseqbtn");
+            return Document.thedoc.steps.Cast<Script>().ToArray();
+        }
+
+        static void output(Script s, uint mask, uint value)
+        {
+            s.act_out = true;
+            s.act_outmask = mask;
+            s.act_outval = value;
+        }
+
+        void run()
+        {
+            ui.menu(f, "boardmenu", "runmenu");
+            Assert.Equal(0, MainForm.runstate);
+        }
+
+        [Fact]
+        public void ConnectSaysTheVersionOrThatThePortWontOpen()
+        {
+            ui.menu(f, "boardmenu", "connectmenu");
+            Assert.Equal("Connected, version 2", f.errmsg.Text);
+            using (testboard v1 = new testboard("--v1"))
+            {
+                f.portbox.Text = v1.path;
+                ui.menu(f, "boardmenu", "connectmenu");
+                Assert.Equal("Connected, version 1", f.errmsg.Text);
+            }
+            f.portbox.Text = "/nonexistent/port";
+            ui.menu(f, "boardmenu", "connectmenu");
+            Assert.StartsWith("Can't open port /nonexistent/port", f.errmsg.Text);
+        }
+
+        [Fact]
+        public void RunSetsOutputsWaitsForInputLoopsAndReturnsToBookmark()
+        {
+            Script[] s = steps("Start", "Wait", "Back", "Sub", "Ret", "Fin");
+            output(s[0], 255, 15);
+            s[0].act_loop = true;
+            s[0].act_loopval = 0;
+            s[0].act_loopval1 = 2;
+            s[1].trig_always = false;
+            s[1].trig_input = true;
+            s[1].trig_inputmask = 1;
+            s[1].trig_inputval = 1;
+            output(s[1], 0x80, 0x80);
+            s[1].next_step = s[1].next_save = true;
+            s[1].next_stepval = "Sub";
+            output(s[2], 255, 0x55);
+            s[2].next_step = true;
+            s[2].next_stepval = "Fin";
+            output(s[3], 0x40, 0x40);
+            s[3].next_step = s[3].next_loop = true;
+            s[3].next_stepval = "Sub";
+            s[4].next_last = true;
+            output(s[5], 255, 0);
+
+            run();
+            Assert.True(ui.pump(() => b.has("read inputs 0")));
+            Assert.Equal(0, MainForm.runstate);
+            b.type("in 1");
+            Assert.True(ui.pump(() => f.errmsg.Text == "Run ended"));
+            Assert.Equal(new[] { "identify", "version 2", "out 15", "pin 7 = 1, out 143", "pin 6 = 1, out 207",
+                "pin 6 = 1, out 207", "out 85", "out 0" }, b.said("read", "set"));
+            Assert.Equal(-1, MainForm.runstate);
+        }
+
+        [Fact]
+        public void JumpToMissingTagEndsTheRun()
+        {
+            Script[] s = steps("Start", "Next");
+            s[0].next_step = true;
+            s[0].next_stepval = "Nowhere";
+            output(s[1], 255, 1);
+            run();
+            Assert.True(ui.pump(() => f.errmsg.Text == "No step tagged Nowhere"));
+            Assert.False(b.has("out"));
+        }
+
+        [Fact]
+        public void StopEndsAStepWaitingForAnExternalTrigger()
+        {
+            Script[] s = steps("Start", "Next");
+            s[0].trig_always = false;
+            s[0].trig_ext = true;
+            s[0].trig_exttype = 5;
+            s[0].trig_extval = "go";
+            output(s[1], 255, 1);
+            run();
+            ui.pump(() => false, 300);
+            Assert.Equal("Running", f.errmsg.Text);
+            ui.menu(f, "boardmenu", "stopmenu");
+            Assert.True(ui.pump(() => f.errmsg.Text == "Run ended"));
+            Assert.False(b.has("out"));
+        }
+
+        [Fact]
+        public void DebuggerBreaksAtAStepAndRunsOneStepAClick()
+        {
+            Script[] s = steps("A", "B", "C");
+            for (uint i = 0; i < 3; i++)
+                output(s[i], 255, i + 1);
+            ui.menu(f, "boardmenu", "debugmenu");
+            DebugPanel d = Application.OpenForms.OfType<DebugPanel>().Single();
+            Assert.Equal(0, MainForm.debugmode);
+            d.dbgBreak.Checked = true;
+            d.dbgBreakPC.Value = 2;
+            ui.click(d, "dbgResume");
+
+            run();
+            Assert.True(ui.pump(() => d.dbginfo.Text == "Step 2" && MainForm.debugmode == 0));
+            ui.pump(() => false, 300);
+            Assert.True(b.has("out 1"));
+            Assert.False(b.has("out 2"));
+
+            ui.click(d, "dbgstep");
+            Assert.True(ui.pump(() => d.dbginfo.Text == "Step 3"));
+            ui.pump(() => false, 300);
+            Assert.True(b.has("out 2"));
+            Assert.False(b.has("out 3"));
+            Assert.Equal(0, MainForm.debugmode);
+
+            ui.click(d, "dbgResume");
+            Assert.True(ui.pump(() => f.errmsg.Text == "Run ended"));
+            Assert.True(b.has("out 3"));
+        }
+    }
+}
