@@ -62,6 +62,7 @@ namespace GPSEQ
         private ToolStripMenuItem runmenu;
         private ToolStripMenuItem stopmenu;
         private ToolStripMenuItem debugmenu;
+        private ToolStripMenuItem compilemenu;
         public ListBox steplist;
         private Button edbtn;
         private Button insbtn;
@@ -110,6 +111,7 @@ namespace GPSEQ
             this.runmenu = new ToolStripMenuItem();
             this.stopmenu = new ToolStripMenuItem();
             this.debugmenu = new ToolStripMenuItem();
+            this.compilemenu = new ToolStripMenuItem();
             this.steplist = new ListBox();
             this.edbtn = new Button();
             this.insbtn = new Button();
@@ -189,7 +191,8 @@ namespace GPSEQ
             this.resetmenu,
             this.runmenu,
             this.stopmenu,
-            this.debugmenu});
+            this.debugmenu,
+            this.compilemenu});
             this.boardmenu.Name = "boardmenu";
             this.boardmenu.Text = "&Board";
             // 
@@ -224,6 +227,12 @@ namespace GPSEQ
             this.debugmenu.Name = "debugmenu";
             this.debugmenu.Text = "&Debugger";
             this.debugmenu.Click += new System.EventHandler(this.debugmenu_Click);
+            // 
+            // compilemenu
+            // 
+            this.compilemenu.Name = "compilemenu";
+            this.compilemenu.Text = "C&ompile to board";
+            this.compilemenu.Click += new System.EventHandler(this.compilemenu_Click);
             // 
             // steplist
             // 
@@ -737,6 +746,59 @@ namespace GPSEQ
                 return;
             dbg = new DebugPanel();
             dbg.Show(this);
+        }
+
+        /// <summary>
+        /// Compile the whole sequence into one image and download it into the board.
+        /// </summary>
+        private void compilemenu_Click(object sender, EventArgs e)
+        {
+            int[] mem = new int[16384];
+            int[] fixup = new int[4096];
+            int[] fixupval = new int[4096];
+            int[] fixupoff = new int[4096];
+            int ipc = 0;
+            int lastfixup = 0;
+            uint n = Document.thedoc.Count();
+            int[] start = new int[n + 2];
+
+            if (!Document.thedoc.index())
+                return;
+            // compile says itself why it stops
+            for (uint k = 1; k <= n; k++)
+            {
+                start[k] = ipc;
+                if (!Document.thedoc.getStep(k).compile(mem, ref ipc, fixup, fixupval, fixupoff, ref lastfixup))
+                    return;
+            }
+            start[n + 1] = ipc;
+
+            // a slot gets the step number of its tag; a test that fails skips the words from
+            // the end of its command to the step it falls through to
+            for (int i = 0; i < lastfixup; i++)
+            {
+                if (fixup[i] < 0)
+                    mem[-fixup[i]] = fixupval[i];
+                else
+                    mem[fixup[i]] += (start[fixupval[i]] - (fixup[i] + fixupoff[i])) << 8;
+            }
+
+            if (!ready() || !board.DeviceReset(port))
+                return;
+            // the image: the number of steps, where each starts, then the words, each
+            // an argument followed by the program write
+            int[] image = new int[n + 1 + ipc];
+            image[0] = (int) n;
+            Array.Copy(start, 1, image, 1, n);
+            Array.Copy(mem, 0, image, n + 1, ipc);
+            byte[] cmd = new byte[4];
+            cmd[3] = 15;
+            foreach (int w in image)
+            {
+                Script.setarg(cmd, 0, (uint) w);
+                GP3IF.writeByte(port, cmd, 0, 4);
+            }
+            seterrmsg("Compiled " + ipc.ToString() + " words");
         }
     }
 }

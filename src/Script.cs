@@ -355,7 +355,7 @@ namespace GPSEQ
 		// Interface for writing a script out to GP3...
 
 		// all args are sent out as two BYTE commands...
-		private void setarg(byte[] cmd, int start, uint value)
+		public static void setarg(byte[] cmd, int start, uint value)
 		{
 			//setting upper two bits of byte to 01 indicates argument
 			cmd[start] = (byte) (8 + ((value & 1) == 0 ? 0 : 2) + ((value & 256) == 0 ? 0 : 1));

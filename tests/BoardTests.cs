@@ -170,5 +170,42 @@ namespace GPSEQ.Tests
             Assert.True(ui.pump(() => f.errmsg.Text == "Run ended"));
             Assert.True(b.has("out 3"));
         }
+
+        [Fact]
+        public void CompileDownloadsTheImageWithItsFixups()
+        {
+            Script[] s = steps("Start", "Test", "End");
+            s[0].trig_always = false;
+            s[0].trig_after = true;
+            s[0].trig_afterval = 100;
+            output(s[0], 255, 5);
+            s[1].trig_always = s[1].trig_wait = false;
+            s[1].trig_input = true;
+            s[1].trig_inputmask = s[1].trig_inputval = 1;
+            s[1].next_step = true;
+            s[1].next_stepval = "Start";
+            output(s[2], 255, 0);
+
+            ui.menu(f, "boardmenu", "compilemenu");
+            Assert.Equal("Compiled 11 words", f.errmsg.Text);
+            Assert.True(ui.pump(() => b.has("program word 14:")));
+            Assert.Equal(new[] { "identify", "version 2", "reset, program mode", "counter reset" }, b.said("program", "argument"));
+            // steps, their starts, then after 100: out 5; input 1/1 or skip 2 words to End; go to step 1; out 0
+            Assert.Equal(new[] { 3, 0, 4, 9, 129, 100, 5, 130, 130 + (2 << 8), 1, 1, 133, 1, 4, 128 },
+                b.said("identify", "version", "reset", "counter", "argument").Select(l => int.Parse(l.Split(' ').Last())));
+        }
+
+        [Fact]
+        public void CompileStopsAtAValueOutOfRange()
+        {
+            Script[] s = steps("Start");
+            s[0].trig_after = true;
+            s[0].trig_afterval = 0x4000;
+            ui.msgbox();
+            ui.menu(f, "boardmenu", "compilemenu");
+            Assert.Equal("Trigger out of range for compiling in step 1", ui.msgs.Last());
+            Assert.Equal("Ready", f.errmsg.Text);
+            Assert.False(b.has("reset"));
+        }
     }
 }
