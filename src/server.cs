@@ -115,7 +115,7 @@ namespace GPSEQ
                 }
                 if (line.Substring(1, 4) == "quit")
                 {
-                    Application.Exit();
+                    MainForm.form.Invoke(new MethodInvoker(Application.Exit));
                     line = "";
                     return true;
                 }
@@ -130,13 +130,13 @@ namespace GPSEQ
                 }
                 if (line.Substring(1, 4) == "show")
                 {
-                    MainForm.form.Show();
+                    MainForm.form.Invoke(new MethodInvoker(MainForm.form.Show));
                     line = "";
                     return true;
                 }
                 if (line.Substring(1, 4) == "hide")
                 {
-                    MainForm.form.Hide();
+                    MainForm.form.Invoke(new MethodInvoker(MainForm.form.Hide));
                     line = "";
                     return true;
                 }
@@ -264,7 +264,7 @@ namespace GPSEQ
                     s.Shutdown(SocketShutdown.Both);
                     s.Close();
                     s = null;
-                    MainForm.form.Show();
+                    MainForm.form.Invoke(new MethodInvoker(MainForm.form.Show));
                 }
             }
             catch { }
