@@ -35,9 +35,8 @@ namespace GPSEQ
         public string currentstatename()
         {
             if(currentstate==0) return "{none}";
-            if(currentstate>14) return "{unknown}";
-            // currentstate is read as a bit mask and the lowest set bit picks the name, but values
-            // above 14 are rejected first, so only bits 0 to 3 are ever reached.
+            if(currentstate>=(1<<14)) return "{unknown}";
+            // currentstate is read as a bit mask and the lowest set bit picks the name.
             for(int i=0;i<14;i++) if((currentstate&(1<<i))!=0) return statename(i);
             return "{unknown}";
         }

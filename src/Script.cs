@@ -397,8 +397,8 @@ namespace GPSEQ
 
 			i = 0;
 			// A doubled marker collapses to a single literal character. A single marker is
-			// replaced by v, and the search starts again at the same index, so a v that contains
-			// the marker is expanded again.
+			// replaced by v, and the search goes on after v, so a v that contains the marker is
+			// not expanded again.
 			while ((i = s.IndexOf(c, i)) != -1)
 			{
 				// doubling means it's escaped...
@@ -413,7 +413,9 @@ namespace GPSEQ
 				else
 				{
 					// otherwise replace...
+					int n = s.Length;
 					s = s.Substring(0, i) + v + s.Substring(i + 1);
+					i += s.Length - n + 1;
 				}
 			}
 
