@@ -1,10 +1,12 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Ports;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using System.Web;
 using System.Windows.Forms;
 
 namespace GPSEQ
@@ -55,6 +57,7 @@ namespace GPSEQ
         private ToolStripMenuItem openmenu;
         private ToolStripMenuItem savemenu;
         private ToolStripMenuItem saveasmenu;
+        private ToolStripMenuItem printmenu;
         private ToolStripMenuItem exitmenu;
         private ToolStripMenuItem boardmenu;
         private ToolStripMenuItem connectmenu;
@@ -104,6 +107,7 @@ namespace GPSEQ
             this.openmenu = new ToolStripMenuItem();
             this.savemenu = new ToolStripMenuItem();
             this.saveasmenu = new ToolStripMenuItem();
+            this.printmenu = new ToolStripMenuItem();
             this.exitmenu = new ToolStripMenuItem();
             this.boardmenu = new ToolStripMenuItem();
             this.connectmenu = new ToolStripMenuItem();
@@ -147,6 +151,7 @@ namespace GPSEQ
             this.openmenu,
             this.savemenu,
             this.saveasmenu,
+            this.printmenu,
             this.exitmenu});
             this.filemenu.Name = "filemenu";
             this.filemenu.Text = "&File";
@@ -177,6 +182,13 @@ namespace GPSEQ
             this.saveasmenu.Name = "saveasmenu";
             this.saveasmenu.Text = "Save &As...";
             this.saveasmenu.Click += new System.EventHandler(this.saveasmenu_Click);
+            // 
+            // printmenu
+            // 
+            this.printmenu.Name = "printmenu";
+            this.printmenu.ShortcutKeys = ((Keys)((Keys.Control | Keys.P)));
+            this.printmenu.Text = "&Print...";
+            this.printmenu.Click += new System.EventHandler(this.printmenu_Click);
             // 
             // exitmenu
             // 
@@ -679,6 +691,48 @@ namespace GPSEQ
             Document.thedoc = d;
             fname = name;
             showdoc();
+        }
+
+        /// <summary>
+        /// Write the sequence as a web page: a row for each step, then the notes.
+        /// </summary>
+        public void printdoc(string name)
+        {
+            bool stateused = Array.Exists(Document.thedoc.statenames, n => !string.IsNullOrEmpty(n));
+            using (StreamWriter w = new StreamWriter(name))
+            {
+                w.WriteLine("<HTML><HEAD><TITLE>" + HttpUtility.HtmlEncode(this.Text) + "</TITLE></HEAD><BODY>");
+                w.WriteLine("<TABLE BORDER=1 CELLSPACING=0 CELLPADDING=3>");
+                w.WriteLine("<TR><TH>Step</TH><TH>Tag</TH><TH>Trigger</TH><TH>Actions</TH><TH>Next</TH><TH>Text</TH>"
+                    + (stateused ? "<TH>States</TH><TH>Next state</TH>" : "") + "</TR>");
+                for (uint n = 1; n <= Document.thedoc.Count(); n++)
+                    w.Write(Document.thedoc.getStep(n).ToHTML(stateused));
+                w.WriteLine("</TABLE>");
+                w.WriteLine("<P>" + HttpUtility.HtmlEncode(Document.thedoc.notes).Replace("\r\n", "<BR>") + "</P>");
+                w.WriteLine("</BODY></HTML>");
+            }
+        }
+
+        /// <summary>
+        /// Write the page to a file, and open it in the system's viewer to print.
+        /// </summary>
+        private void printmenu_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog dlg = new SaveFileDialog();
+            dlg.Filter = "Web pages (*.html)|*.html|All files (*.*)|*.*";
+            if (dlg.ShowDialog(this) != DialogResult.OK)
+                return;
+            printdoc(dlg.FileName);
+            ProcessStartInfo si = new ProcessStartInfo(dlg.FileName);
+            si.UseShellExecute = true;
+            try
+            {
+                Process.Start(si);
+            }
+            catch (Exception ex)
+            {
+                seterrmsg("Can't open " + dlg.FileName + ": " + ex.Message);
+            }
         }
 
         private void newmenu_Click(object sender, EventArgs e)

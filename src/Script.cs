@@ -1504,8 +1504,9 @@ namespace GPSEQ
 					if ((j & act_outmask) == 0)
 						retval = retval + "X";
 					else
-						retval = retval + (((j & act_outval) == 0) ? "0" : "1") + "<BR>";
+						retval = retval + (((j & act_outval) == 0) ? "0" : "1");
 				}
+				retval = retval + "<BR>";
 			}
 			if (act_reset)
 			{

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
@@ -117,6 +118,27 @@ namespace GPSEQ.Tests
             Assert.Equal("some notes", Document.thedoc.notes);
             Assert.Equal("busy", Document.thedoc.statename(1));
             Assert.Equal(2, f.steplist.Items.Count);
+        }
+
+        [Fact]
+        public void PrintedPageHasARowPerStepTheStatesAndOutOnOneLine()
+        {
+            ui.click(f, "insbtn");
+            f.statetxt.Text = "idle";
+            f.notestxt.Text = "the notes";
+            Script s = Document.thedoc.getStep(2);
+            s.act_out = true;
+            s.act_outmask = 0x0f;
+            s.act_outval = 0x05;
+            s.state_mask = 1;
+            f.printdoc(file);
+            string page = File.ReadAllText(file);
+            Assert.Equal(3, Regex.Matches(page, "<TR").Count);
+            Assert.Contains("<TR BGCOLOR=#D3D3D3><TD>1(disabled)", page);
+            Assert.Contains("<TH>States</TH>", page);
+            Assert.Contains("<TD>idle</TD>", page);
+            Assert.Contains("Out: XXXX0101<BR>\r\n</TD>", page);
+            Assert.Contains("the notes", page);
         }
 
         [Fact]
