@@ -223,14 +223,12 @@ namespace GPSEQ
             // runmenu
             // 
             this.runmenu.Name = "runmenu";
-            this.runmenu.ShortcutKeys = Keys.F5;
             this.runmenu.Text = "&Run";
             this.runmenu.Click += new System.EventHandler(this.runmenu_Click);
             // 
             // stopmenu
             // 
             this.stopmenu.Name = "stopmenu";
-            this.stopmenu.ShortcutKeys = ((Keys)((Keys.Shift | Keys.F5)));
             this.stopmenu.Text = "&Stop";
             this.stopmenu.Click += new System.EventHandler(this.stopmenu_Click);
             // 
