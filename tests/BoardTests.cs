@@ -78,6 +78,15 @@ namespace GPSEQ.Tests
         }
 
         [Fact]
+        public void ResetPutsTheBoardInProgramMode()
+        {
+            ui.menu(f, "boardmenu", "resetmenu");
+            Assert.Equal("Board reset", f.errmsg.Text);
+            Assert.True(ui.pump(() => b.has("counter reset")));
+            Assert.Equal(new[] { "identify", "version 2", "reset, program mode", "counter reset" }, b.said());
+        }
+
+        [Fact]
         public void RunSetsOutputsWaitsForInputLoopsAndReturnsToBookmark()
         {
             Script[] s = steps("Start", "Wait", "Back", "Sub", "Ret", "Fin");

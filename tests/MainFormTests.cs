@@ -96,6 +96,32 @@ namespace GPSEQ.Tests
         }
 
         [Fact]
+        public void BitpickClicksCycleTheBitAndItsMask()
+        {
+            bitpick b = new bitpick();
+            f.Controls.Add(b);
+            Button b0 = ui.find<Button>(b, "b0");
+            b.mask = 0;
+            Assert.Equal("X", b0.Text);
+            b0.PerformClick();
+            Assert.Equal("0", b0.Text);
+            Assert.Equal(1u, b.mask);
+            b0.PerformClick();
+            Assert.Equal(1u, b.bits);
+            b0.PerformClick();
+            Assert.Equal(0u, b.mask);
+            Assert.Equal(0u, b.bits);
+
+            b.useMask = false;
+            b.bits = 0;
+            b0.PerformClick();
+            Assert.Equal(1u, b.bits);
+            b0.PerformClick();
+            Assert.Equal(0u, b.bits);
+            Assert.Equal(255u, b.mask);
+        }
+
+        [Fact]
         public void SavedSequenceOpensAgain()
         {
             ui.click(f, "insbtn");
