@@ -34,6 +34,10 @@ namespace GPSEQ
         /// </summary>
         public const int tcpport = 6850;
         /// <summary>
+        /// The files the open and save dialogs list
+        /// </summary>
+        private const string seqfiles = "Sequences (*.seq)|*.seq|All files (*.*)|*.*";
+        /// <summary>
         /// File of the open sequence, null until it is saved
         /// </summary>
         private string fname;
@@ -650,7 +654,7 @@ namespace GPSEQ
             if (name == null)
             {
                 SaveFileDialog dlg = new SaveFileDialog();
-                dlg.Filter = "Sequences (*.seq)|*.seq|All files (*.*)|*.*";
+                dlg.Filter = seqfiles;
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                     return false;
                 name = dlg.FileName;
@@ -747,7 +751,7 @@ namespace GPSEQ
             if (!asksave())
                 return;
             OpenFileDialog dlg = new OpenFileDialog();
-            dlg.Filter = "Sequences (*.seq)|*.seq|All files (*.*)|*.*";
+            dlg.Filter = seqfiles;
             if (dlg.ShowDialog(this) == DialogResult.OK)
                 opendoc(dlg.FileName);
         }

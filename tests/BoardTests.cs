@@ -30,24 +30,6 @@ namespace GPSEQ.Tests
             b.Dispose();
         }
 
-        /// <summary>
-        /// A sequence of enabled steps with these tags, listed
-        /// </summary>
-        Script[] steps(params string[] tags)
-        {
-            Document.thedoc.steps.Clear();
-            foreach (string t in tags)
-            {
-                Script s = new Script();
-                s.enabled = true;
-                s.tag = t;
-                s.stepnum = (uint) Document.thedoc.steps.Count + 1;
-                Document.thedoc.steps.Add(s);
-            }
-            ui.click(f, "reseqbtn");
-            return Document.thedoc.steps.Cast<Script>().ToArray();
-        }
-
         static void output(Script s, uint mask, uint value)
         {
             s.act_out = true;
@@ -89,7 +71,7 @@ namespace GPSEQ.Tests
         [Fact]
         public void RunSetsOutputsWaitsForInputLoopsAndReturnsToBookmark()
         {
-            Script[] s = steps("Start", "Wait", "Back", "Sub", "Ret", "Fin");
+            Script[] s = ui.steps(f, "Start", "Wait", "Back", "Sub", "Ret", "Fin");
             output(s[0], 255, 15);
             s[0].act_loop = true;
             s[0].act_loopval = 0;
@@ -123,7 +105,7 @@ namespace GPSEQ.Tests
         [Fact]
         public void JumpToMissingTagEndsTheRun()
         {
-            Script[] s = steps("Start", "Next");
+            Script[] s = ui.steps(f, "Start", "Next");
             s[0].next_step = true;
             s[0].next_stepval = "Nowhere";
             output(s[1], 255, 1);
@@ -135,7 +117,7 @@ namespace GPSEQ.Tests
         [Fact]
         public void StopEndsAStepWaitingForAnExternalTrigger()
         {
-            Script[] s = steps("Start", "Next");
+            Script[] s = ui.steps(f, "Start", "Next");
             s[0].trig_always = false;
             s[0].trig_ext = true;
             s[0].trig_exttype = 5;
@@ -152,7 +134,7 @@ namespace GPSEQ.Tests
         [Fact]
         public void DebuggerBreaksAtAStepAndRunsOneStepAClick()
         {
-            Script[] s = steps("A", "B", "C");
+            Script[] s = ui.steps(f, "A", "B", "C");
             for (uint i = 0; i < 3; i++)
                 output(s[i], 255, i + 1);
             ui.menu(f, "boardmenu", "debugmenu");
@@ -183,7 +165,7 @@ namespace GPSEQ.Tests
         [Fact]
         public void CompileDownloadsTheImageWithItsFixups()
         {
-            Script[] s = steps("Start", "Test", "End");
+            Script[] s = ui.steps(f, "Start", "Test", "End");
             s[0].trig_always = false;
             s[0].trig_after = true;
             s[0].trig_afterval = 100;
@@ -207,7 +189,7 @@ namespace GPSEQ.Tests
         [Fact]
         public void CompileStopsAtAValueOutOfRange()
         {
-            Script[] s = steps("Start");
+            Script[] s = ui.steps(f, "Start");
             s[0].trig_after = true;
             s[0].trig_afterval = 0x4000;
             ui.msgbox();

@@ -24,20 +24,14 @@ namespace GPSEQ.Tests
             f.portbox.Text = b.path;
             rd = new StreamReader(client.GetStream());
             // step 1 waits for the trigger "go", step 2 sends a line to the client
-            Script s = Document.thedoc.getStep(1);
-            s.trig_always = false;
-            s.trig_ext = true;
-            s.trig_exttype = 5;
-            s.trig_extval = "go";
-            Document.thedoc.dupStep(1);
-            s = Document.thedoc.getStep(2);
-            s.tag = "Send";
-            s.trig_ext = false;
-            s.trig_always = true;
-            s.act_execute = true;
-            s.act_exttype = 7;
-            s.act_executeval = "sent";
-            ui.click(f, "reseqbtn");
+            Script[] s = ui.steps(f, "Start", "Send");
+            s[0].trig_always = false;
+            s[0].trig_ext = true;
+            s[0].trig_exttype = 5;
+            s[0].trig_extval = "go";
+            s[1].act_execute = true;
+            s[1].act_exttype = 7;
+            s[1].act_executeval = "sent";
         }
 
         public void Dispose()

@@ -80,6 +80,24 @@ namespace GPSEQ.Tests
             find<Button>(parent, name).PerformClick();
         }
 
+        /// <summary>
+        /// A sequence of enabled steps with these tags, listed in the main window
+        /// </summary>
+        public static Script[] steps(MainForm f, params string[] tags)
+        {
+            Document.thedoc.steps.Clear();
+            foreach (string t in tags)
+            {
+                Script s = new Script();
+                s.enabled = true;
+                s.tag = t;
+                s.stepnum = (uint) Document.thedoc.steps.Count + 1;
+                Document.thedoc.steps.Add(s);
+            }
+            click(f, "reseqbtn");
+            return Document.thedoc.steps.Cast<Script>().ToArray();
+        }
+
         public static void menu(Form f, string top, string item)
         {
             ((ToolStripMenuItem) f.MainMenuStrip.Items[top]).DropDownItems[item].PerformClick();
