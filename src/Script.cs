@@ -810,9 +810,8 @@ namespace GPSEQ
 					else
 						Script.countacc = Script.countacc + ai;
 
-					// The trigger needs the count to be strictly greater than trig_countval, so a
-					// target of 10 fires at 11.
-					if (Script.countacc > trig_countval)
+					// The trigger fires once the count reaches trig_countval.
+					if (Script.countacc >= trig_countval)
 						go = true;
 
 					Document.thedoc.scripvalue = Script.countacc.ToString();

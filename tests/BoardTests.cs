@@ -132,6 +132,24 @@ namespace GPSEQ.Tests
         }
 
         [Fact]
+        public void CountTriggerFiresAtItsCount()
+        {
+            Script[] s = ui.steps(f, "Start", "Count");
+            s[1].trig_always = false;
+            s[1].trig_count = true;
+            s[1].trig_countval = 3;
+            output(s[1], 255, 1);
+            run();
+            b.type("count 2");
+            Assert.True(ui.pump(() => b.has("counter total 2")));
+            ui.pump(() => false, 700);
+            Assert.False(b.has("out"));
+            b.type("count 1");
+            Assert.True(ui.pump(() => f.errmsg.Text == "Run ended"));
+            Assert.True(b.has("out 1"));
+        }
+
+        [Fact]
         public void DebuggerBreaksAtAStepAndRunsOneStepAClick()
         {
             Script[] s = ui.steps(f, "A", "B", "C");
