@@ -103,13 +103,13 @@ namespace GPSEQ
             {
                 if (line.Substring(1, 5) == "start")
                 {
-                    MainForm.form.run();
+                    MainForm.form.Invoke(new MethodInvoker(MainForm.form.run));
                     line = "";
                     return true;
                 }
                 if (line.Substring(1, 4) == "stop")
                 {
-                    MainForm.form.stop();
+                    MainForm.form.Invoke(new MethodInvoker(MainForm.form.stop));
                     line = "";
                     return true;
                 }
@@ -197,9 +197,11 @@ namespace GPSEQ
         protected void serverloop()
         {
             String line;
+            String rest;
             byte[] buf;
             char[] ch;
             bool flag;
+            int i;
 
             Thread.CurrentThread.IsBackground = true;
             //
@@ -230,17 +232,30 @@ namespace GPSEQ
                         trigs = new Dictionary<string, int>();
                     }
                     //
-                    // Loop until the other end is closed
+                    // Loop until the other end is closed.  Commands end
+                    // with a new line, and a packet may hold several, or
+                    // part of one.
                     //
+                    Decoder dec = Encoding.UTF8.GetDecoder();
+                    rest = "";
+                    flag = true;
                     do
                     {
                         buf = new byte[80];
-                        s.Receive(buf);
-                        ch = Encoding.UTF8.GetChars(buf);
-                        line = (new String(ch)).Trim();
-                        flag = processline(s, ref line);
-                        if( line != "")
-                            s.Send(Encoding.UTF8.GetBytes(line + "\r\n"));
+                        ch = new char[80];
+                        i = s.Receive(buf);
+                        if (i == 0)
+                            break;
+                        rest += new String(ch, 0, dec.GetChars(buf, 0, i, ch, 0));
+                        while (flag && (i = rest.IndexOf('\n')) != -1)
+                        {
+                            // processline reads short commands as padded to the buffer's size
+                            line = rest.Substring(0, i).Trim().PadRight(buf.Length);
+                            rest = rest.Substring(i + 1);
+                            flag = processline(s, ref line);
+                            if( line != "")
+                                s.Send(Encoding.UTF8.GetBytes(line + "\r\n"));
+                        }
                     }
                     while (flag);
                 }
@@ -275,7 +290,8 @@ namespace GPSEQ
         /// <param name="portnum"></param>
         public server(int portnum)
         {
-            sock = new TcpListener(IPAddress.Any, portnum);
+            // no client is asked who it is, so only this machine may connect
+            sock = new TcpListener(IPAddress.Loopback, portnum);
             sock.Start();
             new Thread(new ThreadStart
                 (serverloop)).Start();

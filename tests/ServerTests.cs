@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
@@ -37,6 +39,8 @@ namespace GPSEQ.Tests
         public void Dispose()
         {
             client.Close();
+            // the service shows the window when the client leaves
+            ui.pump(() => false, 300);
             f.stop();
             ui.pump(() => f.errmsg.Text != "Running", 3000);
             f.Dispose();
@@ -48,6 +52,7 @@ namespace GPSEQ.Tests
         /// </summary>
         string send(string line, bool answer = true)
         {
+            line += "\n";
             client.GetStream().Write(System.Text.Encoding.UTF8.GetBytes(line), 0, line.Length);
             if (!answer)
             {
@@ -75,6 +80,32 @@ namespace GPSEQ.Tests
             Assert.Equal("sent:", read());
             Assert.True(ui.pump(() => f.errmsg.Text == "Run ended"));
             Assert.Equal(":00", send("?"));
+        }
+
+        [Fact]
+        public void CommandsAreLinesWhateverThePacketsAndLeavingShowsTheWindow()
+        {
+            Assert.Equal(":0", send(":5\n?"));
+            Assert.Equal(":00", read());
+            client.GetStream().WriteByte((byte) '?');
+            ui.pump(() => false, 300);
+            Assert.Equal(":00", send(""));
+            Assert.Equal(":00", send("?"));
+
+            send("!hide", false);
+            Assert.False(f.Visible);
+            client.Close();
+            Assert.True(ui.pump(() => f.Visible, 3000));
+        }
+
+        [Fact]
+        public void RefusesOtherHosts()
+        {
+            IPAddress own = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                .First(a => a.AddressFamily == AddressFamily.InterNetwork);
+            Assert.Throws<SocketException>(() => new TcpClient(own.ToString(), MainForm.tcpport));
         }
 
         [Fact]
