@@ -1306,7 +1306,7 @@ namespace GPSEQ
 				mem[ipc++] = (int) act_loopval1;				
 			}
 			
-			if (act_exttype == 4)	// jump table
+			if (act_execute && (act_exttype == 4))	// jump table
 			{
                 mem[ipc++] = 138;    // jump table char command...
                 mem[ipc++] = act_executeval[0];
@@ -1323,7 +1323,7 @@ namespace GPSEQ
 				mem[ipc++] = (byte) 255;
 				mem[ipc++] = 129;
 				mem[ipc++] = (byte) (80 + (x & 1));
-				mem[ipc++] = (byte) (128 + ((x >> 1) & 255));
+				mem[ipc++] = (byte) (128 + ((x >> 1) & 127));
 				mem[ipc++] = (byte) 'Y';
 				mem[ipc++] = (byte) (80 + ((x >> 8) & 1));
 				mem[ipc++] = (byte) (128 + ((x & 0xff00) >> 9));

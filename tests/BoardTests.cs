@@ -194,13 +194,19 @@ namespace GPSEQ.Tests
             s[1].next_step = true;
             s[1].next_stepval = "Start";
             output(s[2], 255, 0);
+            // state 8 is bit 0 of the high part; a jump table type is not compiled unless the action is on
+            s[2].state_next = 8;
+            s[2].act_exttype = 4;
+            s[2].act_executeval = "";
 
             ui.menu(f, "boardmenu", "compilemenu");
-            Assert.Equal("Compiled 11 words", f.errmsg.Text);
-            Assert.True(ui.pump(() => b.has("program word 14:")));
+            Assert.Equal("Compiled 19 words", f.errmsg.Text);
+            Assert.True(ui.pump(() => b.has("program word 22:")));
             Assert.Equal(new[] { "identify", "version 2", "reset, program mode", "counter reset" }, b.said("program", "argument"));
-            // steps, their starts, then after 100: out 5; input 1/1 or skip 2 words to End; go to step 1; out 0
-            Assert.Equal(new[] { 3, 0, 4, 9, 129, 100, 5, 130, 130 + (2 << 8), 1, 1, 133, 1, 4, 128 },
+            // steps, their starts, then after 100: out 5; input 1/1 or skip 2 words to End; go to step 1; out 0;
+            // state 8
+            Assert.Equal(new[] { 3, 0, 4, 9, 129, 100, 5, 130, 130 + (2 << 8), 1, 1, 133, 1, 4, 128,
+                9, 255, 129, 80, 128, 'Y', 81, 128 },
                 b.said("identify", "version", "reset", "counter", "argument").Select(l => int.Parse(l.Split(' ').Last())));
         }
 
