@@ -146,6 +146,7 @@ namespace GPSEQ
             Script s=((Script)steps[((int)did)-1]).DeepCopy();
             s.stepnum+=1;
             steps.Insert((int)did, s);
+            dirty=true;
         }
 
         public void resequence()

@@ -588,7 +588,6 @@ namespace GPSEQ
             if (i < 0)
                 return;
             Document.thedoc.dupStep((uint) i + 1);
-            Document.thedoc.dirty = true;
             showsteps(i + 1);
         }
 

@@ -41,8 +41,10 @@ namespace GPSEQ.Tests
             Assert.True(Document.thedoc.dirty);
 
             f.steplist.SelectedIndex = 1;
+            Document.thedoc.dirty = false;
             ui.click(f, "dupbtn");
             Assert.Equal(new uint[] { 1, 2, 3 }, numbers());
+            Assert.True(Document.thedoc.dirty);
             Assert.Equal("Start", Document.thedoc.getStep(3).tag);
             ui.msgbox();
             Assert.False(Document.thedoc.index());
