@@ -17,8 +17,8 @@ namespace GPSEQ
         static private int timeout = defaultto;
 
         /// <summary>
-        /// Set by IsReady to the version reply minus 50, or -1 when the board does not answer '3';
-        /// a reply of 52 gives 2.
+        /// Set by IsReady to the version reply minus 50, or -1 when the board does not answer '3'
+        /// or its version; a reply of 52 gives 2.
         /// </summary>
         public static int gp3version;
 
@@ -202,7 +202,8 @@ namespace GPSEQ
                     command[0] = (byte)readByte(port);
                 }
 
-                gp3version = command[0] - 50;
+                // a failed read (-1, as the byte 255) gives no version
+                gp3version = (command[0] == 255) ? -1 : command[0] - 50;
                 
                 writetimeoutui = xTmp; // remember original states
             }

@@ -231,6 +231,8 @@ namespace GPSEQ
 				state_mask = info.GetInt32("statemask");
 				state_next = info.GetInt32("statenext");
 			}
+			else
+				state_next = -1;	// no state change
 		}
 
 		// needed for ISerializable interface...
@@ -463,6 +465,7 @@ namespace GPSEQ
 				}
 				catch (Exception)
 				{
+					p.Dispose();
 					MessageBox.Show("Can't find " + cmd);
 					return 1;
 				}
@@ -474,10 +477,13 @@ namespace GPSEQ
 
 				// The exit code is only available when we waited. Without waiting, a successful
 				// start returns 0 and a failed start returns 1.
-				if (wait)
-					return p.ExitCode;
-				else
-					return 0;
+				using (p)
+				{
+					if (wait)
+						return p.ExitCode;
+					else
+						return 0;
+				}
 			}
 
 			// interface to and external dll
