@@ -493,7 +493,16 @@ namespace GPSEQ
                 // the debugger holds the steps while paused
                 while (debugmode == 0 && runstate == 0)
                     Thread.Sleep(50);
-                r = Document.thedoc.getStep(pc).Execute(port);
+                try
+                {
+                    r = Document.thedoc.getStep(pc).Execute(port);
+                }
+                catch (Exception ex)
+                {
+                    // e.g. an enable or disable action naming a missing tag
+                    msg = "Step " + pc.ToString() + " failed: " + ex.Message;
+                    break;
+                }
                 // a single step is done
                 if (debugmode == 1)
                     debugmode = 0;
@@ -823,8 +832,17 @@ namespace GPSEQ
             for (uint k = 1; k <= n; k++)
             {
                 start[k] = ipc;
-                if (!Document.thedoc.getStep(k).compile(mem, ref ipc, fixup, fixupval, fixupoff, ref lastfixup))
+                try
+                {
+                    if (!Document.thedoc.getStep(k).compile(mem, ref ipc, fixup, fixupval, fixupoff, ref lastfixup))
+                        return;
+                }
+                catch (Exception ex)
+                {
+                    // e.g. a jump to a missing tag
+                    seterrmsg("Step " + k.ToString() + " failed: " + ex.Message);
                     return;
+                }
             }
             start[n + 1] = ipc;
 

@@ -103,7 +103,7 @@ namespace GPSEQ.Tests
         }
 
         [Fact]
-        public void JumpToMissingTagEndsTheRun()
+        public void JumpToOrEnableOfMissingTagEndsTheRun()
         {
             Script[] s = ui.steps(f, "Start", "Next");
             s[0].next_step = true;
@@ -111,6 +111,12 @@ namespace GPSEQ.Tests
             output(s[1], 255, 1);
             run();
             Assert.True(ui.pump(() => f.errmsg.Text == "No step tagged Nowhere"));
+            s[0].next_step = false;
+            s[0].act_enable = true;
+            s[0].act_enableval = "Nowhere";
+            run();
+            Assert.True(ui.pump(() => f.errmsg.Text.StartsWith("Step 1 failed: ")));
+            Assert.Equal(-1, MainForm.runstate);
             Assert.False(b.has("out"));
         }
 
@@ -211,7 +217,7 @@ namespace GPSEQ.Tests
         }
 
         [Fact]
-        public void CompileStopsAtAValueOutOfRange()
+        public void CompileStopsAtAValueOutOfRangeOrAMissingTag()
         {
             Script[] s = ui.steps(f, "Start");
             s[0].trig_after = true;
@@ -220,6 +226,11 @@ namespace GPSEQ.Tests
             ui.menu(f, "boardmenu", "compilemenu");
             Assert.Equal("Trigger out of range for compiling in step 1", ui.msgs.Last());
             Assert.Equal("Ready", f.errmsg.Text);
+            s[0].trig_after = false;
+            s[0].next_step = true;
+            s[0].next_stepval = "Nowhere";
+            ui.menu(f, "boardmenu", "compilemenu");
+            Assert.StartsWith("Step 1 failed: ", f.errmsg.Text);
             Assert.False(b.has("reset"));
         }
     }
