@@ -35,8 +35,8 @@ namespace GPSEQ
         private uint bitval;
 
         private IContainer components;
-        private Button B7;
-        private Button B6;
+        private Button b7;
+        private Button b6;
         private Button b5;
         private Button b4;
         private Button b3;
@@ -51,13 +51,13 @@ namespace GPSEQ
         private void updatebits()
         {
             if ((maskval & 128) != 0)
-                B7.Text = (bitval & 128) != 0 ? one : zero;
+                b7.Text = (bitval & 128) != 0 ? one : zero;
             else
-                B7.Text = dcchar;
+                b7.Text = dcchar;
             if ((maskval & 64) != 0)
-                B6.Text = (bitval & 64) != 0 ? one : zero;
+                b6.Text = (bitval & 64) != 0 ? one : zero;
             else
-                B6.Text = dcchar;
+                b6.Text = dcchar;
             if ((maskval & 32) != 0)
                 b5.Text = (bitval & 32) != 0 ? one : zero;
             else
@@ -197,8 +197,8 @@ namespace GPSEQ
                 case '3': bit_Click(b3, null); break;
                 case '4': bit_Click(b4, null); break;
                 case '5': bit_Click(b5, null); break;
-                case '6': bit_Click(B6, null); break;
-                case '7': bit_Click(B7, null); break;
+                case '6': bit_Click(b6, null); break;
+                case '7': bit_Click(b7, null); break;
                 default: break;
             }
         }
@@ -216,8 +216,8 @@ namespace GPSEQ
         // Required layout manager method - will never be deleted
         private void InitializeComponent()
         {
-            this.B7 = new Button();
-            this.B6 = new Button();
+            this.b7 = new Button();
+            this.b6 = new Button();
             this.b5 = new Button();
             this.b4 = new Button();
             this.b3 = new Button();
@@ -226,31 +226,31 @@ namespace GPSEQ
             this.b0 = new Button();
             this.SuspendLayout();
             //
-            // B7
+            // b7
             //
-            this.B7.Location = new System.Drawing.Point(0, 1);
-            this.B7.Name = "B7";
-            this.B7.Size = new System.Drawing.Size(32, 25);
-            this.B7.TabIndex = 0;
-            this.B7.Tag = "128";
-            this.B7.Text = "X";
-            this.B7.UseVisualStyleBackColor = true;
-            this.B7.Click += new System.EventHandler(bit_Click);
-            this.B7.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
+            this.b7.Location = new System.Drawing.Point(0, 1);
+            this.b7.Name = "b7";
+            this.b7.Size = new System.Drawing.Size(32, 25);
+            this.b7.TabIndex = 0;
+            this.b7.Tag = "128";
+            this.b7.Text = "X";
+            this.b7.UseVisualStyleBackColor = true;
+            this.b7.Click += new System.EventHandler(bit_Click);
+            this.b7.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
             //
-            // B6
+            // b6
             //
-            this.B6.Location = new System.Drawing.Point(32, 1);
-            this.B6.Name = "B6";
-            this.B6.Size = new System.Drawing.Size(32, 25);
-            this.B6.TabIndex = 1;
-            this.B6.Tag = "64";
-            this.B6.Text = "X";
-            this.B6.UseVisualStyleBackColor = true;
-            this.B6.Click += new System.EventHandler(bit_Click);
-            this.B6.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
+            this.b6.Location = new System.Drawing.Point(32, 1);
+            this.b6.Name = "b6";
+            this.b6.Size = new System.Drawing.Size(32, 25);
+            this.b6.TabIndex = 1;
+            this.b6.Tag = "64";
+            this.b6.Text = "X";
+            this.b6.UseVisualStyleBackColor = true;
+            this.b6.Click += new System.EventHandler(bit_Click);
+            this.b6.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
             //
-            // B5
+            // b5
             //
             this.b5.Location = new System.Drawing.Point(64, 1);
             this.b5.Name = "b5";
@@ -262,7 +262,7 @@ namespace GPSEQ
             this.b5.Click += new System.EventHandler(bit_Click);
             this.b5.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
             //
-            // B4
+            // b4
             //
             this.b4.Location = new System.Drawing.Point(96, 1);
             this.b4.Name = "b4";
@@ -274,7 +274,7 @@ namespace GPSEQ
             this.b4.Click += new System.EventHandler(bit_Click);
             this.b4.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
             //
-            // B3
+            // b3
             //
             this.b3.Location = new System.Drawing.Point(128, 1);
             this.b3.Name = "b3";
@@ -286,7 +286,7 @@ namespace GPSEQ
             this.b3.Click += new System.EventHandler(bit_Click);
             this.b3.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
             //
-            // B2
+            // b2
             //
             this.b2.Location = new System.Drawing.Point(160, 1);
             this.b2.Name = "b2";
@@ -298,7 +298,7 @@ namespace GPSEQ
             this.b2.Click += new System.EventHandler(bit_Click);
             this.b2.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
             //
-            // B1
+            // b1
             //
             this.b1.Location = new System.Drawing.Point(192, 1);
             this.b1.Name = "b1";
@@ -310,7 +310,7 @@ namespace GPSEQ
             this.b1.Click += new System.EventHandler(bit_Click);
             this.b1.KeyPress += new System.Windows.Forms.KeyPressEventHandler(bitpick_KeyPress);
             //
-            // B0
+            // b0
             //
             this.b0.Location = new System.Drawing.Point(224, 1);
             this.b0.Name = "b0";
@@ -332,8 +332,8 @@ namespace GPSEQ
             this.Controls.Add(this.b3);
             this.Controls.Add(this.b4);
             this.Controls.Add(this.b5);
-            this.Controls.Add(this.B6);
-            this.Controls.Add(this.B7);
+            this.Controls.Add(this.b6);
+            this.Controls.Add(this.b7);
             this.Name = "bitpick";
             this.Size = new System.Drawing.Size(257, 26);
             this.Load += new System.EventHandler(bitpick_Load);
