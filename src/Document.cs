@@ -21,7 +21,7 @@ namespace GPSEQ
         public string[] statenames;
 
         public int currentstate;
-        public string scripvalue;
+        public string scriptvalue;
         public uint ivalue;
 
 

@@ -184,8 +184,8 @@ namespace GPSEQ
             else
             {
                 // This query is to get the version number ASCII char and
-                // we don't want the form sent to setrawerrmsg
-                bool xTmp = writetimeoutui;
+                // we don't want the form sent to seterrmsg
+                bool oldtimeoutui = writetimeoutui;
                 // The version query must not post "Write Timeout", so the flag is turned off and
                 // restored after the query.
                 writetimeoutui = false;
@@ -205,7 +205,7 @@ namespace GPSEQ
                 // a failed read (-1, as the byte 255) gives no version
                 gp3version = (command[0] == 255) ? -1 : command[0] - 50;
                 
-                writetimeoutui = xTmp; // remember original states
+                writetimeoutui = oldtimeoutui; // remember original states
             }
 
             return (gp3version > 0);

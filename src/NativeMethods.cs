@@ -32,7 +32,7 @@ namespace GPSEQ
         /// The same name returns the same message id in every process.
         /// </summary>
         [DllImport("user32.dll")]
-        public static extern int RegisterWindowMessage(string procedureName);
+        public static extern int RegisterWindowMessage(string messageName);
 
         [DllImport("user32.dll")]
         public static extern int FindWindow(string wclass, string title);

@@ -389,7 +389,7 @@ namespace GPSEQ
 		// find all instances of "&" in string and supply result of last command...
 		private string cmdexpandval(string s)
 		{
-			return cmdexpando(s, '&', Document.thedoc.scripvalue);
+			return cmdexpando(s, '&', Document.thedoc.scriptvalue);
 		}
 
 		// find all instances of given character, and substitute $ in string, and supply current state names...
@@ -567,8 +567,8 @@ namespace GPSEQ
 			// integer value as lParam. A number that fails to parse sends 0.
 			if (type == 3)
 			{
-				string dll;
-				string fname;
+				string title;
+				string msgname;
 				string arg;
 				int i;
 				int mid;
@@ -578,15 +578,15 @@ namespace GPSEQ
 				if (i == -1)
 					return -1;
 
-				dll = cmd.Substring(0, i);
+				title = cmd.Substring(0, i);
 
 				mid = cmd.IndexOf('#', i + 1);
 				if (mid == -1)
 				{
-					fname = cmd.Substring(i + 1);
+					msgname = cmd.Substring(i + 1);
 				}
 				else
-					fname = cmd.Substring(i + 1, mid - (i + 1));
+					msgname = cmd.Substring(i + 1, mid - (i + 1));
 
 				arg = "";
 				if (mid != -1)
@@ -602,28 +602,28 @@ namespace GPSEQ
 				}
 
 				// two numerical arguments...
-				int msg;
+				int wparam;
 
-				int.TryParse(arg, out msg);	// should be a number
+				int.TryParse(arg, out wparam);	// should be a number
 
-				winhandle = NativeMethods.FindWindow(null, dll);
+				winhandle = NativeMethods.FindWindow(null, title);
 
 				if (winhandle == 0)
 				{
-					MessageBox.Show("Can't find window named " + dll);
+					MessageBox.Show("Can't find window named " + title);
 					return -1;
 				}
 
 				int windowMsg;
-				windowMsg = NativeMethods.RegisterWindowMessage(fname);
+				windowMsg = NativeMethods.RegisterWindowMessage(msgname);
 
 				if (windowMsg == 0)
 				{
-					MessageBox.Show("Can't register message " + fname);
+					MessageBox.Show("Can't register message " + msgname);
 					return -1;
 				}
 
-				return NativeMethods.SendMessage(winhandle, windowMsg, msg, Document.thedoc.ivalue);
+				return NativeMethods.SendMessage(winhandle, windowMsg, wparam, Document.thedoc.ivalue);
 			}
 
 			// Types 4 and 5 do nothing here and return 1, which never counts as success for a
@@ -709,7 +709,7 @@ namespace GPSEQ
 					result = (uint) GP3IF.readByte(port);
 
 					// save last value...
-					Document.thedoc.scripvalue = result.ToString();
+					Document.thedoc.scriptvalue = result.ToString();
 					Document.thedoc.ivalue = result;
 
 					// Only the bits set in the mask are compared, so a mask of 0 always matches.
@@ -722,22 +722,22 @@ namespace GPSEQ
 			{
 				do
 				{
-					float analgy;
+					float threshold;
 					uint navg;
 
 					// negative value is used to encode channel when you desire reference
 					// volage... (only works up to -1.0, until I can parse signed values)
 
-					analgy = trig_analogvolt;
+					threshold = trig_analogvolt;
 
-					if (analgy < 0)
+					if (threshold < 0)
 					{
 						int ichan;
 
 						// A negative voltage picks a reference channel instead of a level. For
 						// example, -2.0 reads channel 1, and that averaged reading becomes the
 						// threshold.
-						ichan = (int) -analgy;		// last integer chacater
+						ichan = (int) -threshold;		// last integer chacater
 						navg = trig_analogavg;
 						ichan--;
 
@@ -754,7 +754,7 @@ namespace GPSEQ
 						// zero. Both the constructor and old files default it to 1.
 						ai = ai / trig_analogavg;	
 						// convert result into volts..
-						analgy = (float) (ai * 5f) / 1024f;
+						threshold = (float) (ai * 5f) / 1024f;
 					}
 
 					ai = 0;
@@ -772,23 +772,23 @@ namespace GPSEQ
 					av = (float) (ai * 5f) / 1024f;
 
 					// save last value...
-					Document.thedoc.scripvalue = av.ToString();
+					Document.thedoc.scriptvalue = av.ToString();
 					Document.thedoc.ivalue = ai;
 
 					switch (trig_analogcmp)
 					{
 						case 0:			// less than..
-							if (av < analgy) go = true; break;
+							if (av < threshold) go = true; break;
 						case 1:			// equal to...
 							// Exact float equality between two scaled readings seldom holds, so
 							// case 1 may loop until the run is stopped.
-							if (av == analgy) go = true; break;
+							if (av == threshold) go = true; break;
 						case 2:			// greater than...
-							if (av > analgy) go = true; break;
+							if (av > threshold) go = true; break;
 						case 3:			// less than equal...
-							if (av <= analgy) go = true; break;
+							if (av <= threshold) go = true; break;
 						case 4:			// greater than equal...
-							if (av >= analgy) go = true; break;
+							if (av >= threshold) go = true; break;
 					}
 				} while (!go && (MainForm.runstate == 0) && trig_wait);
 			}
@@ -820,7 +820,7 @@ namespace GPSEQ
 					if (Script.countacc >= trig_countval)
 						go = true;
 
-					Document.thedoc.scripvalue = Script.countacc.ToString();
+					Document.thedoc.scriptvalue = Script.countacc.ToString();
 					Document.thedoc.ivalue = Script.countacc;
 
                     if (go)
@@ -970,7 +970,7 @@ namespace GPSEQ
 					if (act_exttype == 7)
 					{
 						if (act_executeval != "$state")
-							server.sendline(act_executeval + ":" + Document.thedoc.scripvalue);
+							server.sendline(act_executeval + ":" + Document.thedoc.scriptvalue);
 						else
 							server.sendline("$state:" + Document.thedoc.currentstatename());
 					}
@@ -981,7 +981,7 @@ namespace GPSEQ
 						try
 						{
 							wr = new StreamWriter(act_executeval, (act_exttype == (int) 6));	// new-type, 0 or 1...
-							wr.Write(DateTime.Now.ToString() + "," + Document.thedoc.scripvalue + "," + ((tag == null | tag == "") ? stepnum.ToString() : tag) + "," + Document.thedoc.currentstatename());
+							wr.Write(DateTime.Now.ToString() + "," + Document.thedoc.scriptvalue + "," + ((tag == null | tag == "") ? stepnum.ToString() : tag) + "," + Document.thedoc.currentstatename());
 							wr.WriteLine();	// should pass the new line along...
 						}
 						catch

@@ -62,16 +62,16 @@ namespace GPSEQ.Tests
         [Fact]
         public void DllEntryDecidesTheTrigger()
         {
-            doc.scripvalue = "0";
+            doc.scriptvalue = "0";
             Assert.True(fires(2, "libc.so.6#atoi#&"));
-            doc.scripvalue = "7";
+            doc.scriptvalue = "7";
             Assert.False(fires(2, "libc.so.6#atoi#&"));
         }
 
         [Fact]
         public void FileActionsWriteTheValueTagAndState()
         {
-            doc.scripvalue = "42";
+            doc.scriptvalue = "42";
             s.act_execute = true;
             s.act_executeval = file;
             s.act_exttype = 5;
@@ -87,7 +87,7 @@ namespace GPSEQ.Tests
         [Fact]
         public void ProgramActionExpandsTheValueAndStateOnce()
         {
-            doc.scripvalue = "x&y";
+            doc.scriptvalue = "x&y";
             s.act_execute = s.act_executewait = true;
             s.act_exttype = 0;
             s.act_executeval = "sh -c \"echo '& $ && $$' > " + file + "\"";
