@@ -41,7 +41,7 @@ namespace GPSEQ
             return "{unknown}";
         }
 
-        public int version=7;
+        public int version=baseversion;
 
         public Document()
 		{
@@ -143,7 +143,7 @@ namespace GPSEQ
                 Script t=(Script)steps[((int)n)];
                 t.stepnum+=1;
             }
-            Script s=((Script)steps[((int)did)-1]).DeepCopy();
+            Script s=((Script)steps[did-1]).DeepCopy();
             s.stepnum+=1;
             steps.Insert((int)did, s);
             dirty=true;

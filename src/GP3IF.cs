@@ -168,14 +168,14 @@ namespace GPSEQ
         {
             byte[] command = new byte[1];
 
-            command[0] = (byte)1;
+            command[0] = 1;
             writeByte(port, command, 0, 1);
 
             command[0] = (byte)readByte(port);
 
             // The board must answer command 1 with 51 ('3'); any other byte, including a failed
             // read, means no board.
-            if (command[0] != (byte)51) //'3'
+            if (command[0] != 51) //'3'
             {
                 MessageBox.Show("GP3 not Found");
                 gp3version = -1;
@@ -190,12 +190,12 @@ namespace GPSEQ
                 // restored after the query.
                 writetimeoutui = false;
 
-                command[0] = (byte)95; // Return the Version Number or (char)51 for v2
+                command[0] = 95; // Return the Version Number or (char)51 for v2
                 if (writeByte(port, command, 0, 1) == 1)
                 {
                     // If the query cannot be sent, the reply is taken as 51, which gives version
                     // 1.
-                    command[0] = (byte)51;
+                    command[0] = 51;
                 }
                 else
                 {
@@ -219,11 +219,9 @@ namespace GPSEQ
         public override bool DeviceReset(SerialPort port)
         {
             byte[] command = new byte[1];
-            int res;
 
-            command[0] = (byte)92;
-            res = writeByte(port, command, 0, 1);
-            if (res != 0)
+            command[0] = 92;
+            if (writeByte(port, command, 0, 1) != 0)
             {
                 return false;
             }

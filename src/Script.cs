@@ -195,19 +195,19 @@ namespace GPSEQ
 			else
 				act_pwmf = 4096;		// default to low frequency...
 			act_pulse = info.GetBoolean("actpulse");
-			act_pulsepin = (uint) info.GetUInt32("actpulsepin");
+			act_pulsepin = info.GetUInt32("actpulsepin");
 			act_pulseval = info.GetUInt32("actpulseval");
 			act_freq = info.GetBoolean("actfreq");
-			act_freqdur = (uint) info.GetUInt32("actfreqv");
-			act_freqhz = (uint) info.GetUInt32("actfreqhz");
-			act_freqpin = (uint) info.GetUInt32("actfreqpin");
+			act_freqdur = info.GetUInt32("actfreqv");
+			act_freqhz = info.GetUInt32("actfreqhz");
+			act_freqpin = info.GetUInt32("actfreqpin");
 			act_resetgp3 = info.GetBoolean("actresetgp3");
 
 			if (Document.thedoc.version >= 2)
 			{
 				act_loop = info.GetBoolean("actloop");
-				act_loopval = (int) info.GetInt32("actloopval");
-				act_loopval1 = (int) info.GetInt32("actloopval1");
+				act_loopval = info.GetInt32("actloopval");
+				act_loopval1 = info.GetInt32("actloopval1");
 			}
 
 			// links... (update so I can select action on X > Y as well)
@@ -218,7 +218,7 @@ namespace GPSEQ
 			if (Document.thedoc.version >= 2)
 			{
 				next_loop = info.GetBoolean("nextloop");
-				next_loopval = (int) info.GetInt32("nextloopval");
+				next_loopval = info.GetInt32("nextloopval");
 			}
 			if (Document.thedoc.version >= 6)
 				next_complete = info.GetBoolean("nextcomp");
@@ -339,8 +339,6 @@ namespace GPSEQ
 		// returns a full deep copy of myself...
 		public Script DeepCopy()
 		{
-			Script retval;
-
 			System.Runtime.Serialization.SerializationInfo info;
 			System.Runtime.Serialization.StreamingContext ctxt;
 			info = new System.Runtime.Serialization.SerializationInfo(typeof(Script), new System.Runtime.Serialization.FormatterConverter());
@@ -349,9 +347,7 @@ namespace GPSEQ
 			// The copy goes through the same name/value table used for files.
 			// Document.thedoc.version must be current, or the newer fields are skipped.
 			GetObjectData(info, ctxt);	// copies every field...
-			retval = new Script(info, ctxt);
-
-			return retval;
+			return new Script(info, ctxt);
 		}
 
 		// Interface for writing a script out to GP3...
@@ -677,7 +673,7 @@ namespace GPSEQ
 
 			if (trig_after)
 			{
-				System.Threading.Thread.Sleep((int) trig_afterval);
+				Thread.Sleep((int) trig_afterval);
 				go = true;
 			}
 
@@ -692,7 +688,7 @@ namespace GPSEQ
 				// or trig_wait is false. A repeat span moves the target time forward from now.
 				if ((trig_timeval <= DateTime.Now) && (MainForm.runstate == 0))
 					go = true;
-				if (go && trig_repeat != new System.TimeSpan(0, 0, 0))
+				if (go && trig_repeat != TimeSpan.Zero)
 					trig_timeval = DateTime.Now + trig_repeat;	// add again...
 			}
 
@@ -754,7 +750,7 @@ namespace GPSEQ
 						// zero. Both the constructor and old files default it to 1.
 						ai = ai / trig_analogavg;	
 						// convert result into volts..
-						threshold = (float) (ai * 5f) / 1024f;
+						threshold = (ai * 5f) / 1024f;
 					}
 
 					ai = 0;
@@ -769,7 +765,7 @@ namespace GPSEQ
 					}
 					ai = ai / trig_analogavg;	
 					// convert result into volts..
-					av = (float) (ai * 5f) / 1024f;
+					av = (ai * 5f) / 1024f;
 
 					// save last value...
 					Document.thedoc.scriptvalue = av.ToString();
@@ -949,7 +945,7 @@ namespace GPSEQ
 				if (act_freq)
 				{
 					setarg(cmd, 0, act_freqdur);
-					cmd[3] = (byte) 0x0e;
+					cmd[3] = 0x0e;
 					cmd[4] = (byte) (128 + (act_freqpin << 1) + (act_freqhz & 1));
 					cmd[5] = (byte) (128 + (act_freqhz >> 8));
 					cmd[6] = (byte) (128 + ((act_freqhz & 0xff) >> 1));
@@ -965,7 +961,7 @@ namespace GPSEQ
 				    Document.loops[act_loopval] = act_loopval1;
 				}
 
-				if (act_execute && (act_exttype != (int) 4))
+				if (act_execute && (act_exttype != 4))
 				{
 					if (act_exttype == 7)
 					{
@@ -974,13 +970,13 @@ namespace GPSEQ
 						else
 							server.sendline("$state:" + Document.thedoc.currentstatename());
 					}
-					else if (act_exttype == (int)5 || act_exttype == (int) 6)
+					else if (act_exttype == 5 || act_exttype == 6)
 					{
 						// file operation... filename is in script...
-						var wr = (StreamWriter) null;
+						StreamWriter wr = null;
 						try
 						{
-							wr = new StreamWriter(act_executeval, (act_exttype == (int) 6));	// new-type, 0 or 1...
+							wr = new StreamWriter(act_executeval, (act_exttype == 6));	// new-type, 0 or 1...
 							wr.Write(DateTime.Now.ToString() + "," + Document.thedoc.scriptvalue + "," + ((tag == null | tag == "") ? stepnum.ToString() : tag) + "," + Document.thedoc.currentstatename());
 							wr.WriteLine();	// should pass the new line along...
 						}
@@ -1058,8 +1054,8 @@ namespace GPSEQ
 			cmd = new byte[2];
 			// This is the same two-byte counter reset that compile emits. The PC-side total is
 			// cleared to match.
-			cmd[0] = (byte) 14;
-			cmd[1] = (byte) 145;
+			cmd[0] = 14;
+			cmd[1] = 145;
 			GP3IF.writeByte(port, cmd, 0, 2);
 
 			Script.countacc = 0;
@@ -1204,7 +1200,7 @@ namespace GPSEQ
 
 				if (trig_extval[0] == '*')
                 {
-					mem[ipc++] = (int) (n + 2);
+					mem[ipc++] = n + 2;
                 }
                 else if (trig_extval[0] == '#')
                 {
@@ -1294,7 +1290,7 @@ namespace GPSEQ
 				mem[ipc++] = 8 + ((act_freqdur & 1) == 0 ? 0 : 2) + ((act_freqdur & 256) == 0 ? 0 : 1);
 				mem[ipc++] = (int) (act_freqdur >> 9) + 128;
 				mem[ipc++] = 128 + ((int)(act_freqdur & 255) >> 1);
-				mem[ipc++] = (byte) 0x0e;
+				mem[ipc++] = 0x0e;
 				mem[ipc++] = (byte) (128 + (act_freqpin << 1) + (act_freqhz & 1));
 				mem[ipc++] = (byte) (128 + (act_freqhz >> 8));
 				mem[ipc++] = (byte) (128 + ((act_freqhz & 0xff) >> 1));
@@ -1309,7 +1305,7 @@ namespace GPSEQ
 				// The loop index sits in the high byte of the opcode word, and the count goes in
 				// the next word.
 				mem[ipc++] = (act_loopval << 8) + 136;
-				mem[ipc++] = (int) act_loopval1;				
+				mem[ipc++] = act_loopval1;				
 			}
 			
 			if (act_execute && (act_exttype == 4))	// jump table
@@ -1326,11 +1322,11 @@ namespace GPSEQ
 				x = (uint) (1 << state_next);
 
 				mem[ipc++] = 9;
-				mem[ipc++] = (byte) 255;
+				mem[ipc++] = 255;
 				mem[ipc++] = 129;
 				mem[ipc++] = (byte) (80 + (x & 1));
 				mem[ipc++] = (byte) (128 + ((x >> 1) & 127));
-				mem[ipc++] = (byte) 'Y';
+				mem[ipc++] = 'Y';
 				mem[ipc++] = (byte) (80 + ((x >> 8) & 1));
 				mem[ipc++] = (byte) (128 + ((x & 0xff00) >> 9));
 			}
@@ -1338,7 +1334,7 @@ namespace GPSEQ
 			// go to named...
 			if (next_step && !next_loop && !next_save)
 			{
-				mem[ipc++] = (byte) 133;	// gosub command...
+				mem[ipc++] = 133;	// gosub command...
 				// The negative ipc marks a slot to be filled with the step number of the target
 				// tag.
 				fixup[lastfixup] = -ipc++;
@@ -1418,7 +1414,7 @@ namespace GPSEQ
 			if (trig_time)
 				retval = retval + "After " + trig_timeval;
 
-			if (trig_time && (trig_repeat != new System.TimeSpan(0, 0, 0)))
+			if (trig_time && (trig_repeat != TimeSpan.Zero))
 				retval = retval + " Repeat " + trig_repeat;
 
 			if (trig_input)
