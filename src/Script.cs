@@ -314,8 +314,8 @@ namespace GPSEQ
 
 		public override string ToString()
 		{
-			string temp;
-			string tag;
+			string firstline;
+			string prefix;
 			int index;
 
 			// Only the first line of the text is shown in the list view.
@@ -323,16 +323,16 @@ namespace GPSEQ
 											
 			// The prefix shows '<' for a jump, '*' for a jump to the last bookmark, and '-' for a
 			// disabled step, in rising order of priority.
-			tag = next_step ? "<" : " ";
-			tag = next_last ? "*" : tag;
-			tag = enabled ? tag : "-";
+			prefix = next_step ? "<" : " ";
+			prefix = next_last ? "*" : prefix;
+			prefix = enabled ? prefix : "-";
 
 			if (index < 0)
-				temp = text;
+				firstline = text;
 			else
-				temp = text.Substring(0, index);
+				firstline = text.Substring(0, index);
 
-			return tag + string.Format("{0:d}", stepnum) + "\t" + this.tag + (this.tag.Length > 0 ? ":\t" : "\t") + temp;
+			return prefix + string.Format("{0:d}", stepnum) + "\t" + this.tag + (this.tag.Length > 0 ? ":\t" : "\t") + firstline;
 		}
 
 
@@ -1371,7 +1371,7 @@ namespace GPSEQ
 		public string ToHTML(bool stateused)
 		{
 			string retval;
-			string tag;
+			string html;
 			string[] loop;
 			int i;
 			int j;
@@ -1381,13 +1381,13 @@ namespace GPSEQ
 			// Loop indexes 0-5 are shown as the letters A-F, so a larger index would fail here.
 			loop = new string[6] { "A", "B", "C", "D", "E", "F"};
 
-			tag = HttpUtility.HtmlEncode(this.tag);
+			html = HttpUtility.HtmlEncode(this.tag);
 			// Disabled steps are shaded grey.
 			retval = "<TR" + (!enabled ? " BGCOLOR=#D3D3D3>" : ">");
 			retval = retval + "<TD>" + stepnum.ToString();
 			if (!enabled)
 				retval = retval + "(disabled)";
-			retval = retval + "</TD><TD>" + ((this.tag == "") ? "&nbsp;" : tag) + "</TD><TD>\r\n";
+			retval = retval + "</TD><TD>" + ((this.tag == "") ? "&nbsp;" : html) + "</TD><TD>\r\n";
 			// trigger...
 			if (setioflag)
 			{
@@ -1473,8 +1473,8 @@ namespace GPSEQ
 						retval = retval + "Compile char:"; break;
 				}
 
-				tag = HttpUtility.HtmlEncode(trig_extval);
-				retval = retval + " " + tag;
+				html = HttpUtility.HtmlEncode(trig_extval);
+				retval = retval + " " + html;
 			}
 
 			retval = retval + "\r\n</TD><TD>\r\n";
@@ -1554,8 +1554,8 @@ namespace GPSEQ
 				case 6:
 					retval = retval + "Add File:"; break;
 				}
-				tag = HttpUtility.HtmlEncode(act_executeval);
-				retval = retval + " " + tag + "<BR>";
+				html = HttpUtility.HtmlEncode(act_executeval);
+				retval = retval + " " + html + "<BR>";
 			}
 
 			if (retval.Length == n)
@@ -1585,19 +1585,19 @@ namespace GPSEQ
 			if (!next_last && !next_step)
 				retval = retval + "&nbsp;";
 
-			tag = "";
+			html = "";
 			if (text != "")
 			{
 				// if starts with < then assume HTML
 				if (text[0] != '<')
 				{
-					tag = HttpUtility.HtmlEncode(text);
-					tag = tag.Replace("\r\n", "<BR>");
+					html = HttpUtility.HtmlEncode(text);
+					html = html.Replace("\r\n", "<BR>");
 				}
 				else
-					tag = text;
+					html = text;
 			}
-			retval = retval + "</TD><TD>" + ((text == "") ? "&nbsp;" : tag);
+			retval = retval + "</TD><TD>" + ((text == "") ? "&nbsp;" : html);
 			retval = retval + "</TD>";
 
 			// debug information...
